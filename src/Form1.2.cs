@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PluginManager;
 using SLC1_N.Helper;
-using SunnyUI;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -22,7 +21,7 @@ namespace SLC1_N
         /// is exactly "MES response:"; any other H_MSG, including empty, gives false with that
         /// message.
         /// </summary>
-        public static (bool, string) ruzhan(string SN, string ActionName, string toolName)
+        public static (bool normal, string msg) ruzhan(string SN, string ActionName, string toolName)
         {
             string errMsg;
             // 获取当前系统时间  

@@ -9,6 +9,11 @@ using System.Windows.Forms;
 using EasyModbus;
 using EasyModbus.Exceptions;
 using Sunny.UI;
+using SLC1_N.Helper;
+using System.Collections.Specialized;
+using System.Configuration;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json.Linq;
@@ -23,6 +28,207 @@ namespace SLC1_N
 {
     public partial class Form1 : Form
     {
+        public static Form1 f1;
+        public static int hMes;
+        public static MESBackFunc tempFunc;
+        public static string G_CHECKFLOWID;
+        public static string m_LINE;
+        private string m_ActionName;
+        private string m_Tools;
+        private bool MESswitch;
+        private string User = "操作员";
+        private string ch1_oldcode = "";
+        private string ch1ipaddress, ch2ipaddress, ch3ipaddress, ch4ipaddress;
+        private bool ch1AutoConnect, ch2AutoConnect, ch3AutoConnect, ch4AutoConnect;
+        private int ch1ReconnectCount, ch2ReconnectCount, ch3ReconnectCount, ch4ReconnectCount;
+        private int lastUseCodebox;
+        private readonly object plcLock = new object();
+        private ModbusClient HCPLC_client;
+        private LL28Client LL28CH1client, LL28CH2client, LL28CH3client, LL28CH4client;
+        private SaomaClient saomaClient1, saomaClient2;
+        private Production m_production = new Production();
+        private int aaaaa;
+        private bool tcpSaoma_Enabled;
+        private bool monitorAllInput;
+        private DateTime lastKeyTime;
+        private int timeoutMs = 100;
+        private StringBuilder codeBuff = new StringBuilder();
+
+        [DllImport("MESHelper", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int MesInit(MESBackFunc callback, ref int hMes, StringBuilder message, ref int len);
+
+        [DllImport("MESHelper", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int MesStart(int hMes, string SN, string ActionName, string toolName, StringBuilder info, ref int len);
+
+        [DllImport("MESHelper", CallingConvention = CallingConvention.Cdecl)]
+        private static extern int MesEnd2(int hMes, string SN, string SNType, string ActionName, string Tools, string ErrorCode, string AllData, StringBuilder info, ref int len);
+
+        [DllImport("kernel32.dll")]
+        private static extern bool SetProcessWorkingSetSize(IntPtr process, int minimumWorkingSetSize, int maximumWorkingSetSize);
+
+        public Form1()
+        {
+            InitializeComponent();
+            f1 = this;
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            MESswitch = Convert.ToBoolean(settings["MESswitch"]);
+            m_ActionName = settings["ActionName"];
+            m_Tools = settings["Tools"];
+            m_LINE = settings["LINE"];
+            ch1ipaddress = settings["CH1_IP"];
+            ch2ipaddress = settings["CH2_IP"];
+            ch3ipaddress = settings["CH3_IP"];
+            ch4ipaddress = settings["CH4_IP"];
+            ch1AutoConnect = Convert.ToBoolean(settings["CH1_AutoConnect"]);
+            ch2AutoConnect = Convert.ToBoolean(settings["CH2_AutoConnect"]);
+            ch3AutoConnect = Convert.ToBoolean(settings["CH3_AutoConnect"]);
+            ch4AutoConnect = Convert.ToBoolean(settings["CH4_AutoConnect"]);
+            tcpSaoma_Enabled = Convert.ToBoolean(settings["TcpSaoma_Enabled"]);
+            UITextBox[] codeLengths = { tb_CH1codeLeng, tb_CH2codeLeng, tb_CH3codeLeng, tb_CH4codeLeng };
+            SerialPort[] serialPorts = { SerialPort_CH1Saoma, SerialPort_CH2Saoma, SerialPort_CH3Saoma, SerialPort_CH4Saoma };
+            for (int i = 0; i < 4; i++)
+            {
+                codeLengths[i].Text = settings["CH" + (i + 1) + "_CodeLength"];
+                string portName = settings["CH" + (i + 1) + "_SerialPort"];
+                if (string.IsNullOrEmpty(portName))
+                    continue;
+                try
+                {
+                    serialPorts[i].PortName = portName;
+                    serialPorts[i].Open();
+                }
+                catch (Exception ex)
+                {
+                    mxlLog.Instance.Error("CH" + (i + 1) + "串口扫码枪 " + portName + " 打开失败", ex);
+                }
+            }
+            lb_MESswitch.Text = MESswitch ? "MES在线" : "MES离线";
+
+            HCPLC_client = new ModbusClient(settings["PLC_IP"], Convert.ToInt32(settings["PLC_Port"]));
+            try
+            {
+                HCPLC_client.Connect();
+            }
+            catch (Exception ex)
+            {
+                mxlLog.Instance.Error("PLC连接失败", ex);
+            }
+
+            // A tester that is down now shows NG and is retried by timer_yiqiRun_Tick.
+            LL28CH1client = new LL28Client();
+            LL28CH2client = new LL28Client();
+            LL28CH3client = new LL28Client();
+            LL28CH4client = new LL28Client();
+            LL28CH1client.Connect(ch1ipaddress);
+            LL28CH2client.Connect(ch2ipaddress);
+            LL28CH3client.Connect(ch3ipaddress);
+            LL28CH4client.Connect(ch4ipaddress);
+            LL28CH1client.Start();
+            LL28CH2client.Start();
+            LL28CH3client.Start();
+            LL28CH4client.Start();
+
+            // The TCP scanners are started by timer_SaomaStart.
+            if (tcpSaoma_Enabled)
+            {
+                saomaClient1 = new SaomaClient(settings["Saoma1_IP"], Convert.ToInt32(settings["Saoma1_Port"]));
+                saomaClient2 = new SaomaClient(settings["Saoma2_IP"], Convert.ToInt32(settings["Saoma2_Port"]));
+                saomaClient1.codeLength = Convert.ToInt32(tb_CH1codeLeng.Text);
+                saomaClient2.codeLength = Convert.ToInt32(tb_CH2codeLeng.Text);
+                saomaClient1.CodeReceived += code => BeginInvoke(new Action(() => tb_CH1Code.Text = code));
+                saomaClient2.CodeReceived += code => BeginInvoke(new Action(() => tb_CH2Code.Text = code));
+            }
+        }
+
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            if (MESswitch)
+            {
+                HQMES_Init();
+            }
+        }
+
+        /// <summary>
+        /// Sets the label's text, and its colour when one is given, on the UI thread.
+        /// </summary>
+        private void SetLabelText(Label label, string text, Color? color)
+        {
+            if (label.InvokeRequired)
+            {
+                label.Invoke(new Action(() => SetLabelText(label, text, color)));
+                return;
+            }
+            label.Text = text;
+            if (color.HasValue)
+            {
+                label.ForeColor = color.Value;
+            }
+        }
+
+        /// <summary>
+        /// Appends the message to the box as a new line, on the UI thread.
+        /// </summary>
+        private void SetUITextBox(UITextBox textBox, string message)
+        {
+            if (textBox.InvokeRequired)
+            {
+                textBox.Invoke(new Action(() => SetUITextBox(textBox, message)));
+                return;
+            }
+            textBox.AppendText(message + Environment.NewLine);
+        }
+
+        /// <summary>
+        /// Sends the production counts as one JSON line to the production board server.
+        /// </summary>
+        private void UploadProductionData(int total, int ok, int ng, double okRate)
+        {
+            try
+            {
+                string json = JsonConvert.SerializeObject(new
+                {
+                    IP = GetLocalIPv4(),
+                    LINE = m_LINE,
+                    Total = total,
+                    OK = ok,
+                    NG = ng,
+                    OKRate = okRate,
+                    DateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+                });
+                NameValueCollection settings = ConfigurationManager.AppSettings;
+                using (TcpClient client = new TcpClient(settings["ProductionServer_IP"], Convert.ToInt32(settings["ProductionServer_Port"])))
+                using (StreamWriter writer = new StreamWriter(client.GetStream()))
+                {
+                    writer.WriteLine(json);
+                }
+            }
+            catch (Exception ex)
+            {
+                mxlLog.Instance.Error("产量数据上传失败", ex);
+            }
+        }
+
+        /// <summary>
+        /// Starts the TCP scanner of a slot when it is not running; restart stops it first. Only
+        /// slots 1 and 2 have a TCP scanner.
+        /// </summary>
+        private void Slot_SaomaStart(int slot, bool restart)
+        {
+            SaomaClient client = slot == 1 ? saomaClient1 : slot == 2 ? saomaClient2 : null;
+            if (!tcpSaoma_Enabled || client == null)
+            {
+                return;
+            }
+            if (restart)
+            {
+                client.Stop();
+            }
+            if (!client.isRunning)
+            {
+                client.Start();
+            }
+        }
+
         private static byte[] StrtoHexbyte(string hexstring)
         {
             hexstring = hexstring.Replace(" ", "");

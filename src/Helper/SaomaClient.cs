@@ -1,0 +1,74 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace SLC1_N.Helper
+{
+    /// <summary>
+    /// A barcode scanner on TCP. A background reader splits the stream into lines on CR or LF and
+    /// hands on each trimmed code whose length equals codeLength; a dropped connection clears
+    /// isRunning.
+    /// </summary>
+    public class SaomaClient
+    {
+        private readonly string ip;
+        private readonly int port;
+        private TcpClient tcpClient;
+        public int codeLength;
+        public volatile bool isRunning;
+
+        public event Action<string> CodeReceived;
+
+        public SaomaClient(string ip, int port)
+        {
+            this.ip = ip;
+            this.port = port;
+        }
+
+        public void Start()
+        {
+            TcpClient client = new TcpClient();
+            try
+            {
+                client.Connect(ip, port);
+            }
+            catch (Exception ex)
+            {
+                client.Close();
+                mxlLog.Instance.Error("扫码枪 " + ip + ":" + port + " 连接失败", ex);
+                return;
+            }
+            tcpClient = client;
+            isRunning = true;
+            new Thread(() => Read(client)) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            isRunning = false;
+            tcpClient?.Close();
+        }
+
+        private void Read(TcpClient client)
+        {
+            try
+            {
+                StreamReader reader = new StreamReader(client.GetStream());
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    string code = line.Trim();
+                    if (code.Length == codeLength)
+                        CodeReceived?.Invoke(code);
+                }
+            }
+            catch (Exception ex)
+            {
+                mxlLog.Instance.Error("扫码枪 " + ip + ":" + port + " 读取中断", ex);
+            }
+            if (client == tcpClient)
+                isRunning = false;
+        }
+    }
+}
