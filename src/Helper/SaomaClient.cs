@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 
 namespace SLC1_N.Helper
@@ -54,11 +55,19 @@ namespace SLC1_N.Helper
         {
             try
             {
+                // Read char by char: ReadLine would wait for the next byte after a closing CR.
                 StreamReader reader = new StreamReader(client.GetStream());
-                string line;
-                while ((line = reader.ReadLine()) != null)
+                StringBuilder line = new StringBuilder();
+                int c;
+                while ((c = reader.Read()) >= 0)
                 {
-                    string code = line.Trim();
+                    if (c != '\r' && c != '\n')
+                    {
+                        line.Append((char)c);
+                        continue;
+                    }
+                    string code = line.ToString().Trim();
+                    line.Clear();
                     if (code.Length == codeLength)
                         CodeReceived?.Invoke(code);
                 }

@@ -32,15 +32,17 @@ namespace EasyModbus
         {
             Disconnect();
             TcpClient client = new TcpClient();
+            IAsyncResult connecting = client.BeginConnect(ipAddress, port, null, null);
             try
             {
-                if (!client.ConnectAsync(ipAddress, port).Wait(1000))
+                if (!connecting.AsyncWaitHandle.WaitOne(1000))
                     throw new ConnectionException("connection to " + ipAddress + ":" + port + " timed out");
+                client.EndConnect(connecting);
             }
-            catch (AggregateException ex)
+            catch (Exception ex)
             {
                 client.Close();
-                throw new ConnectionException(ex.InnerException.Message);
+                throw ex as ConnectionException ?? new ConnectionException(ex.Message);
             }
             client.ReceiveTimeout = 1000;
             tcpClient = client;
