@@ -16,7 +16,7 @@ public class StationCollection : ICollectionFixture<Devices>
 
 /// <summary>
 /// The PLC and tester stand-ins (stubs/devices.py) for the whole run; tester 1 runs in a process of
-/// its own, so that a test can take it down.
+/// its own, so that a test can take it down. Their output goes to devices.log beside the tests.
 /// </summary>
 public class Devices : IDisposable
 {

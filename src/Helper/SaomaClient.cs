@@ -74,7 +74,8 @@ namespace SLC1_N.Helper
             }
             catch (Exception ex)
             {
-                mxlLog.Instance.Error("扫码枪 " + ip + ":" + port + " 读取中断", ex);
+                if (isRunning)
+                    mxlLog.Instance.Error("扫码枪 " + ip + ":" + port + " 读取中断", ex);
             }
             if (client == tcpClient)
                 isRunning = false;
