@@ -283,6 +283,7 @@ public class StationTests
                 test.PerformClick();
                 JObject[] lines = Enumerable.Range(0, 2).Select(i =>
                 {
+                    WaitFor(board.Pending);
                     using (TcpClient client = board.AcceptTcpClient())
                         return JObject.Parse(new StreamReader(client.GetStream()).ReadLine());
                 }).ToArray();
