@@ -171,6 +171,23 @@ public static class Station
         return (DateTime.Now.Ticks / 10000 % 100000000).ToString("D8") + (++serial % 100).ToString("D2");
     }
 
+    /// <summary>
+    /// Runs the test with a server listening on 127.0.0.1 at the port.
+    /// </summary>
+    public static void Listen(int port, Action<TcpListener> test)
+    {
+        TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, port);
+        listener.Start();
+        try
+        {
+            test(listener);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
     public static int Register(int address, int? write = null)
     {
         ModbusClient plc = new ModbusClient("127.0.0.1", 502);

@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
 using SLC1_N;
@@ -174,9 +172,7 @@ public class StationTests
     [Fact]
     public void TcpScanner_HandsOnCodesOfSetLength_RestartsAfterDrop()
     {
-        TcpListener scanner = new TcpListener(IPAddress.Loopback, 9001);
-        scanner.Start();
-        try
+        Listen(9001, scanner =>
         {
             using (Form1 form = Open(mes: false))
             {
@@ -191,11 +187,7 @@ public class StationTests
                 }
                 WaitFor(scanner.Pending);
             }
-        }
-        finally
-        {
-            scanner.Stop();
-        }
+        });
     }
 
     [Fact]
@@ -272,9 +264,7 @@ public class StationTests
     [Fact]
     public void TestButton_CountsNgThenOk_UploadsCountsToBoard()
     {
-        TcpListener board = new TcpListener(IPAddress.Loopback, 9100);
-        board.Start();
-        try
+        Listen(9100, board =>
         {
             using (Form1 form = Open(mes: false))
             {
@@ -292,11 +282,7 @@ public class StationTests
                 Assert.Equal("L1", (string)lines[1]["LINE"]);
                 Assert.False(string.IsNullOrEmpty((string)lines[1]["IP"]));
             }
-        }
-        finally
-        {
-            board.Stop();
-        }
+        });
     }
 
     [Fact]
