@@ -29,10 +29,14 @@ namespace SLC1_N.Helper
 
         public void Start()
         {
+            // Started from a UI timer: an absent scanner must not hold the window for long.
             TcpClient client = new TcpClient();
             try
             {
-                client.Connect(ip, port);
+                IAsyncResult connecting = client.BeginConnect(ip, port, null, null);
+                if (!connecting.AsyncWaitHandle.WaitOne(1000))
+                    throw new TimeoutException("connection timed out");
+                client.EndConnect(connecting);
             }
             catch (Exception ex)
             {
