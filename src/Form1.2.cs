@@ -46,10 +46,10 @@ namespace SLC1_N
                     selnoviaLog.Instance.MESDebug($"入站 OK:{SN} - sInfo:{_sInfo.ToString()}");
                     // The reply is JSON whose DATA field is itself a JSON string, so it is parsed
                     // a second time. A missing DATA gives an empty string, which parses to null
-                    // and makes the next lookups throw.
+                    // and is read as an empty object.
                     JObject jobject = (JObject)JsonConvert.DeserializeObject(_sInfo.ToString());
                     sInfo = jobject.GetValue("DATA") == null ? "" : jobject.GetValue("DATA").ToString();
-                    JObject oAllData = (JObject)JsonConvert.DeserializeObject(sInfo);
+                    JObject oAllData = (JObject)JsonConvert.DeserializeObject(sInfo) ?? new JObject();
                     string csn = oAllData.GetValue("CSN") == null ? "" : oAllData.GetValue("CSN").ToString();
                     // Stores the check flow id in the shared G_CHECKFLOWID field for later use,
                     // overwriting any earlier value even when the check-in is then refused.

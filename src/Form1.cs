@@ -790,12 +790,12 @@ namespace SLC1_N
                     Console.WriteLine("CH1Code_TextChanged()");
                     if (MESswitch)
                     {
+                        // The code is read here, on the UI thread, before the box can change.
+                        string code = tb_CH1Code.Text;
                         Task.Run(() =>
                         {
 
-                            // This runs off the UI thread and reads tb_CH1Code.Text there. The box
-                            // may already hold a newer code by the time the read happens.
-                            var result = ruzhan(tb_CH1Code.Text, m_ActionName, m_Tools);
+                            var result = ruzhan(code, m_ActionName, m_Tools);
                             if (result.normal)
                             {
 
@@ -899,10 +899,11 @@ namespace SLC1_N
                     Console.WriteLine("CH2Code_TextChanged()");
                     if (MESswitch)
                     {
+                        string code = tb_CH2Code.Text;
                         Task.Run(() =>
                         {
                             // Same flow as CH1, but CH2 uses PLC register 11.
-                            var result = ruzhan(tb_CH2Code.Text, m_ActionName, m_Tools);
+                            var result = ruzhan(code, m_ActionName, m_Tools);
                             if (result.normal)
                             {
                                 SetLabelText(lb_CH2MES_INstatus, "PASS", Color.Green);
@@ -993,13 +994,14 @@ namespace SLC1_N
                     Console.WriteLine("CH3Code_TextChanged()");
                     if (MESswitch)
                     {
+                        string code = tb_CH3Code.Text;
                         Task.Run(() =>
                         {
 
 
                             // Same flow as CH1, but CH3 uses PLC register 12 and writes its
                             // messages to the CH1 message box.
-                            var result = ruzhan(tb_CH3Code.Text, m_ActionName, m_Tools);
+                            var result = ruzhan(code, m_ActionName, m_Tools);
                             if (result.normal)
                             {
                                 SetLabelText(lb_CH3MES_INstatus, "PASS", Color.Green);
@@ -1089,12 +1091,13 @@ namespace SLC1_N
                     Console.WriteLine("CH4Code_TextChanged()");
                     if (MESswitch)
                     {
+                        string code = tb_CH4Code.Text;
                         Task.Run(() =>
                         {
 
                             // Same flow as CH1, but CH4 uses PLC register 13 and writes its
                             // messages to the CH2 message box.
-                            var result = ruzhan(tb_CH4Code.Text, m_ActionName, m_Tools);
+                            var result = ruzhan(code, m_ActionName, m_Tools);
                             if (result.normal)
                             {
                                 SetLabelText(lb_CH4MES_INstatus, "PASS", Color.Green);
@@ -1215,19 +1218,19 @@ namespace SLC1_N
 
         private void tb_CH1codeLeng_TextChanged(object sender, EventArgs e)
         {
-            if (tcpSaoma_Enabled && saomaClient1 != null && !tb_CH1codeLeng.Text.IsNullOrEmpty())
+            // Text that is not a whole number leaves the scanner's length as it was.
+            if (tcpSaoma_Enabled && saomaClient1 != null && !tb_CH1codeLeng.Text.IsNullOrEmpty() && int.TryParse(tb_CH1codeLeng.Text, out int length))
             {
-                // Convert.ToInt32 throws on non-numeric text, and this handler has no catch.
-                saomaClient1.codeLength = Convert.ToInt32(tb_CH1codeLeng.Text);
+                saomaClient1.codeLength = length;
             }
 
         }
 
         private void tb_CH2codeLeng_TextChanged(object sender, EventArgs e)
         {
-            if (tcpSaoma_Enabled && saomaClient2 != null && !tb_CH2codeLeng.Text.IsNullOrEmpty())
+            if (tcpSaoma_Enabled && saomaClient2 != null && !tb_CH2codeLeng.Text.IsNullOrEmpty() && int.TryParse(tb_CH2codeLeng.Text, out int length))
             {
-                saomaClient2.codeLength = Convert.ToInt32(tb_CH2codeLeng.Text);
+                saomaClient2.codeLength = length;
             }
         }
 

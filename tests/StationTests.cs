@@ -176,6 +176,9 @@ public class StationTests
         {
             using (Form1 form = Open(mes: false))
             {
+                Get<Control>(form, "tb_CH1codeLeng").Text = "1O";
+                Get<Control>(form, "tb_CH2codeLeng").Text = "99999999999";
+                Get<Control>(form, "tb_CH1codeLeng").Text = "10";
                 WaitFor(scanner.Pending);
                 string code = NewCode();
                 using (TcpClient connection = scanner.AcceptTcpClient())
@@ -214,14 +217,19 @@ public class StationTests
             {
                 Register(10, write: 99);
                 Get<Label>(form, "lb_CH1MES_OUTstatus").Text = "x";
+                // Busy pool workers hold the check-in task until the box has been cleared.
+                System.Threading.ManualResetEventSlim hold = new System.Threading.ManualResetEventSlim();
+                for (int i = 0; i < 64; i++)
+                    System.Threading.ThreadPool.QueueUserWorkItem(s => hold.Wait());
                 Get<Control>(form, "tb_CH1Code").Text = code;
+                Get<Button>(form, "button2").PerformClick();
+                hold.Set();
                 WaitFor(() => Text(form, "lb_CH1MES_OUTstatus") == "");
             };
             string unit = NewCode();
             scan(unit);
             Assert.Equal(("PASS", System.Drawing.Color.Green, 10), (status.Text, status.ForeColor, Register(10)));
 
-            Get<Button>(form, "button2").PerformClick();
             scan(unit);
             Assert.Equal(("NG", System.Drawing.Color.Red, 0), (status.Text, status.ForeColor, Register(10)));
             Assert.StartsWith("CH1 入站NG:", Text(form, "tb_CH1MainMessage"));
