@@ -1,5 +1,4 @@
 using Microsoft.VisualBasic.Logging;
-using Microsoft.VisualBasic.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PluginManager;
@@ -8,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Windows.Forms;
-using static System.Windows.Forms.AxHost;
 
 namespace SLC1_N
 {

@@ -22,7 +22,6 @@ using System.Text;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Net;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace SLC1_N
 {
