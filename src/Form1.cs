@@ -46,7 +46,7 @@ namespace SLC1_N
         private LL28Client LL28CH1client, LL28CH2client, LL28CH3client, LL28CH4client;
         private SaomaClient saomaClient1, saomaClient2;
         private Production m_production = new Production();
-        private int aaaaa;
+        private int testCount;
         private bool tcpSaoma_Enabled;
         private bool monitorAllInput;
         private DateTime lastKeyTime;
@@ -1201,10 +1201,10 @@ namespace SLC1_N
 
         private void bt_test_Click(object sender, EventArgs e)
         {
-            aaaaa++;
+            testCount++;
             // Test counter: every 10th press counts as NG, on presses 1, 11, 21 and so on. All
             // others count as OK. The totals are then uploaded.
-            if (aaaaa % 10 == 1)
+            if (testCount % 10 == 1)
             {
                 m_production.AddNG();
             }
