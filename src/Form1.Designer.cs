@@ -164,7 +164,7 @@ namespace SLC1_N
             this.tb_CH3Code.Location = new System.Drawing.Point(10, 25);
             this.tb_CH3Code.Name = "tb_CH3Code";
             this.tb_CH3Code.Size = new System.Drawing.Size(250, 23);
-            this.tb_CH3Code.TextChanged += new System.EventHandler(this.lb_CH3Code_TextChanged);
+            this.tb_CH3Code.TextChanged += new System.EventHandler(this.CH3Code_TextChanged);
             this.tb_CH3Code.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tb_CHxCode_KeyPress);
             this.tb_CH3codeLeng.Location = new System.Drawing.Point(270, 25);
             this.tb_CH3codeLeng.Name = "tb_CH3codeLeng";
@@ -211,7 +211,7 @@ namespace SLC1_N
             this.tb_CH4Code.Location = new System.Drawing.Point(10, 25);
             this.tb_CH4Code.Name = "tb_CH4Code";
             this.tb_CH4Code.Size = new System.Drawing.Size(250, 23);
-            this.tb_CH4Code.TextChanged += new System.EventHandler(this.lb_CH4Code_TextChanged);
+            this.tb_CH4Code.TextChanged += new System.EventHandler(this.CH4Code_TextChanged);
             this.tb_CH4Code.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.tb_CHxCode_KeyPress);
             this.tb_CH4codeLeng.Location = new System.Drawing.Point(270, 25);
             this.tb_CH4codeLeng.Name = "tb_CH4codeLeng";

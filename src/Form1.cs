@@ -980,7 +980,7 @@ namespace SLC1_N
                 }
             }
         }
-        private void lb_CH3Code_TextChanged(object sender, EventArgs e)
+        private void CH3Code_TextChanged(object sender, EventArgs e)
         {
             if (!tb_CH3Code.Text.IsNullOrEmpty())
             {
@@ -1077,7 +1077,7 @@ namespace SLC1_N
             }
         }
 
-        private void lb_CH4Code_TextChanged(object sender, EventArgs e)
+        private void CH4Code_TextChanged(object sender, EventArgs e)
         {
             if (!tb_CH4Code.Text.IsNullOrEmpty())
             {
