@@ -10,7 +10,7 @@ namespace SLC1_N
             this.groupBox1 = new System.Windows.Forms.GroupBox();
             this.tb_CH1Code = new Sunny.UI.UITextBox();
             this.tb_CH1codeLeng = new Sunny.UI.UITextBox();
-            this.button2 = new System.Windows.Forms.Button();
+            this.bt_code1clear = new System.Windows.Forms.Button();
             this.lb_CH1MES_INstatus = new System.Windows.Forms.Label();
             this.lb_CH1MES_OUTstatus = new System.Windows.Forms.Label();
             this.lb_CH1Communication_status = new System.Windows.Forms.Label();
@@ -20,7 +20,7 @@ namespace SLC1_N
             this.groupBox2 = new System.Windows.Forms.GroupBox();
             this.tb_CH2Code = new Sunny.UI.UITextBox();
             this.tb_CH2codeLeng = new Sunny.UI.UITextBox();
-            this.button3 = new System.Windows.Forms.Button();
+            this.bt_code2clear = new System.Windows.Forms.Button();
             this.lb_CH2MES_INstatus = new System.Windows.Forms.Label();
             this.lb_CH2MES_OUTstatus = new System.Windows.Forms.Label();
             this.lb_CH2Communication_status = new System.Windows.Forms.Label();
@@ -75,11 +75,11 @@ namespace SLC1_N
             this.tb_CH1codeLeng.Size = new System.Drawing.Size(50, 23);
             this.tb_CH1codeLeng.Enabled = false;
             this.tb_CH1codeLeng.TextChanged += new System.EventHandler(this.tb_CH1codeLeng_TextChanged);
-            this.button2.Location = new System.Drawing.Point(330, 24);
-            this.button2.Name = "button2";
-            this.button2.Size = new System.Drawing.Size(90, 25);
-            this.button2.Text = "清除";
-            this.button2.Click += new System.EventHandler(this.button2_Click);
+            this.bt_code1clear.Location = new System.Drawing.Point(330, 24);
+            this.bt_code1clear.Name = "bt_code1clear";
+            this.bt_code1clear.Size = new System.Drawing.Size(90, 25);
+            this.bt_code1clear.Text = "清除";
+            this.bt_code1clear.Click += new System.EventHandler(this.bt_code1clear_Click);
             this.lb_CH1MES_INstatus.Location = new System.Drawing.Point(10, 60);
             this.lb_CH1MES_INstatus.Name = "lb_CH1MES_INstatus";
             this.lb_CH1MES_INstatus.Size = new System.Drawing.Size(120, 30);
@@ -103,7 +103,7 @@ namespace SLC1_N
             this.SerialPort_CH1Saoma.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.SerialPort_CH1Saoma_DataReceived);
             this.groupBox1.Controls.Add(this.tb_CH1Code);
             this.groupBox1.Controls.Add(this.tb_CH1codeLeng);
-            this.groupBox1.Controls.Add(this.button2);
+            this.groupBox1.Controls.Add(this.bt_code1clear);
             this.groupBox1.Controls.Add(this.lb_CH1MES_INstatus);
             this.groupBox1.Controls.Add(this.lb_CH1MES_OUTstatus);
             this.groupBox1.Controls.Add(this.lb_CH1Communication_status);
@@ -123,11 +123,11 @@ namespace SLC1_N
             this.tb_CH2codeLeng.Size = new System.Drawing.Size(50, 23);
             this.tb_CH2codeLeng.Enabled = false;
             this.tb_CH2codeLeng.TextChanged += new System.EventHandler(this.tb_CH2codeLeng_TextChanged);
-            this.button3.Location = new System.Drawing.Point(330, 24);
-            this.button3.Name = "button3";
-            this.button3.Size = new System.Drawing.Size(90, 25);
-            this.button3.Text = "清除";
-            this.button3.Click += new System.EventHandler(this.button3_Click);
+            this.bt_code2clear.Location = new System.Drawing.Point(330, 24);
+            this.bt_code2clear.Name = "bt_code2clear";
+            this.bt_code2clear.Size = new System.Drawing.Size(90, 25);
+            this.bt_code2clear.Text = "清除";
+            this.bt_code2clear.Click += new System.EventHandler(this.bt_code2clear_Click);
             this.lb_CH2MES_INstatus.Location = new System.Drawing.Point(10, 60);
             this.lb_CH2MES_INstatus.Name = "lb_CH2MES_INstatus";
             this.lb_CH2MES_INstatus.Size = new System.Drawing.Size(120, 30);
@@ -151,7 +151,7 @@ namespace SLC1_N
             this.SerialPort_CH2Saoma.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(this.SerialPort_CH2Saoma_DataReceived);
             this.groupBox2.Controls.Add(this.tb_CH2Code);
             this.groupBox2.Controls.Add(this.tb_CH2codeLeng);
-            this.groupBox2.Controls.Add(this.button3);
+            this.groupBox2.Controls.Add(this.bt_code2clear);
             this.groupBox2.Controls.Add(this.lb_CH2MES_INstatus);
             this.groupBox2.Controls.Add(this.lb_CH2MES_OUTstatus);
             this.groupBox2.Controls.Add(this.lb_CH2Communication_status);
@@ -322,7 +322,7 @@ namespace SLC1_N
         private System.Windows.Forms.GroupBox groupBox1;
         private Sunny.UI.UITextBox tb_CH1Code;
         private Sunny.UI.UITextBox tb_CH1codeLeng;
-        private System.Windows.Forms.Button button2;
+        private System.Windows.Forms.Button bt_code1clear;
         private System.Windows.Forms.Label lb_CH1MES_INstatus;
         private System.Windows.Forms.Label lb_CH1MES_OUTstatus;
         private System.Windows.Forms.Label lb_CH1Communication_status;
@@ -332,7 +332,7 @@ namespace SLC1_N
         private System.Windows.Forms.GroupBox groupBox2;
         private Sunny.UI.UITextBox tb_CH2Code;
         private Sunny.UI.UITextBox tb_CH2codeLeng;
-        private System.Windows.Forms.Button button3;
+        private System.Windows.Forms.Button bt_code2clear;
         private System.Windows.Forms.Label lb_CH2MES_INstatus;
         private System.Windows.Forms.Label lb_CH2MES_OUTstatus;
         private System.Windows.Forms.Label lb_CH2Communication_status;

@@ -336,7 +336,7 @@ namespace SLC1_N
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void bt_code1clear_Click(object sender, EventArgs e)
         {
             //清除条码
             tb_CH1Code.Text = "";
@@ -347,7 +347,7 @@ namespace SLC1_N
             lb_CH1MES_INstatus.Text = "##";
         }
 
-        private void button3_Click(object sender, EventArgs e)
+        private void bt_code2clear_Click(object sender, EventArgs e)
         {
             //清除条码
             tb_CH2Code.Text = "";

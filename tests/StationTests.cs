@@ -96,7 +96,7 @@ public class StationTests
     {
         using (Form1 form = Open(mes: false))
         {
-            string[] buttons = { "button2", "button3", "bt_code3clear", "bt_code4clear" };
+            string[] buttons = { "bt_code1clear", "bt_code2clear", "bt_code3clear", "bt_code4clear" };
             for (int n = 1; n <= 4; n++)
             {
                 Get<Control>(form, "tb_CH" + n + "Code").Text = NewCode();
@@ -222,7 +222,7 @@ public class StationTests
                 for (int i = 0; i < 64; i++)
                     System.Threading.ThreadPool.QueueUserWorkItem(s => hold.Wait());
                 Get<Control>(form, "tb_CH1Code").Text = code;
-                Get<Button>(form, "button2").PerformClick();
+                Get<Button>(form, "bt_code1clear").PerformClick();
                 hold.Set();
                 WaitFor(() => Text(form, "lb_CH1MES_OUTstatus") == "");
             };
