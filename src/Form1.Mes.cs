@@ -1,4 +1,3 @@
-using Microsoft.VisualBasic.Logging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PluginManager;
@@ -21,11 +20,6 @@ namespace SLC1_N
         /// </summary>
         public static (bool normal, string msg) ruzhan(string SN, string ActionName, string toolName)
         {
-            string errMsg;
-            // 获取当前系统时间  
-            DateTime currentTime = DateTime.Now;
-            // 格式化时间  
-            errMsg = currentTime.ToString("yyyy-MM-dd HH:mm:ss");
             // Buffer capacity and the length passed by ref to the MES call; 1024 * 100 = 102400
             // characters.
             int _len = 1024 * 100;
@@ -92,7 +86,6 @@ namespace SLC1_N
         public static (bool, string) chuzhan(int CH, string SN, string ActionName, string Tools, string checkFlowId, bool result)
         {
             int _len = 1024 * 100;
-            Log log = new Log();
             StringBuilder _sInfo = new StringBuilder(_len);
             if (hMes != 0)
             {

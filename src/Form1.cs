@@ -15,7 +15,6 @@ using System.Configuration;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
-using Microsoft.VisualBasic;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Text;
@@ -595,7 +594,6 @@ namespace SLC1_N
                     // Control text must only be read and set on the UI thread.
                     this.Invoke(new Action(() =>
                     {
-                        string time = DateTime.Now.ToString();
                         // Only the exact "\r\n" pair is removed here. A lone CR or LF stays and
                         // makes the length check fail.
                         string CODE = System.Text.Encoding.Default.GetString(buff).Replace("\r\n", "");
@@ -648,7 +646,6 @@ namespace SLC1_N
                     SerialPort_CH2Saoma.Read(buff, 0, n);
                     this.Invoke(new Action(() =>
                     {
-                        string time = DateTime.Now.ToString();
                         string CODE = System.Text.Encoding.Default.GetString(buff).Replace("\r\n", "");
                         string CODELENG = CODE.Length.ToString();
                         Console.WriteLine("扫码枪2串口收到:" + CODE);
@@ -696,7 +693,6 @@ namespace SLC1_N
                     SerialPort_CH3Saoma.Read(buff, 0, n);
                     this.Invoke(new Action(() =>
                     {
-                        string time = DateTime.Now.ToString();
                         // CH3 and CH4 strip all spaces and any CR or LF. They also reject a code
                         // already shown in any of the four boxes. A length mismatch is dropped
                         // without a message.
@@ -740,7 +736,6 @@ namespace SLC1_N
                     SerialPort_CH4Saoma.Read(buff, 0, n);
                     this.Invoke(new Action(() =>
                     {
-                        string time = DateTime.Now.ToString();
                         string CODE = System.Text.Encoding.Default.GetString(buff).Replace(" ", "").Replace("\r", "").Replace("\n", "");
                         Console.WriteLine("扫码枪4串口收到:" + CODE);
                         if (CODE == tb_CH1Code.Text || CODE == tb_CH2Code.Text || CODE == tb_CH3Code.Text || CODE == tb_CH4Code.Text)
@@ -1355,8 +1350,7 @@ namespace SLC1_N
                     // A successful reply is expected to be a JSON object. A missing H_MSG is shown
                     // as empty.
                     JObject jo = (JObject)JsonConvert.DeserializeObject(message.ToString());
-                    string h_msg = "";
-                    h_msg = jo.GetValue("H_MSG") == null ? "" : jo.GetValue("H_MSG").ToString();
+                    string h_msg = jo.GetValue("H_MSG") == null ? "" : jo.GetValue("H_MSG").ToString();
                     System.Windows.Forms.MessageBox.Show("初始化链接MES 成功 ！MEShelper版本：" + h_msg);
                     return true;
                 }
